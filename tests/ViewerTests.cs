@@ -1,0 +1,123 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+public class ViewerTests : IDisposable
+{
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
+
+    public ViewerTests()
+    {
+        Directory.CreateDirectory(folder);
+        using (var image = new Bitmap(320, 200)) image.Save(Path.Combine(folder, "photo2.png"));
+        using (var image = new Bitmap(30, 20)) image.Save(Path.Combine(folder, "photo10.jpg"));
+        // WebP is a kind GDI+ cannot read: the viewer hands it to ffmpeg.
+        Process.Start(new ProcessStartInfo(Files.Ffmpeg, "-v error -f lavfi -i color=red:s=50x40 -frames:v 1 \"" + Path.Combine(folder, "a.webp") + "\"") { UseShellExecute = false }).WaitForExit();
+    }
+
+    public void Dispose() { Directory.Delete(folder, true); }
+
+    private static Viewer Open(string path)
+    {
+        var viewer = (Viewer)typeof(Viewer).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(string) }, null).Invoke(new object[] { path });
+        viewer.Show();
+        return viewer;
+    }
+
+    private static string Info(Viewer viewer) { return Ui.Get<Label>(viewer, "info").Text; }
+
+    private static bool Key(Viewer viewer, Keys key)
+    {
+        var message = new Message();
+        var arguments = new object[] { message, key };
+        return (bool)typeof(Viewer).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(viewer, arguments);
+    }
+
+    [Fact]
+    public void ShowsTheImageWithItsPlaceAndSize()
+    {
+        using (var viewer = Open(Path.Combine(folder, "photo2.png")))
+        {
+            Assert.True(Ui.Until(() => Info(viewer).Contains("px")), Info(viewer));
+            Assert.StartsWith("photo2.png   2 / 3   ·   320 × 200 px", Info(viewer));
+        }
+    }
+
+    [Fact]
+    public void WebPIsDecodedByFfmpeg()
+    {
+        using (var viewer = Open(Path.Combine(folder, "a.webp")))
+            Assert.True(Ui.Until(() => Info(viewer).Contains("50 × 40 px")), Info(viewer));
+    }
+
+    [Fact]
+    public void KeysStepThroughTheFolderInNaturalOrder()
+    {
+        using (var viewer = Open(Path.Combine(folder, "photo2.png")))
+        {
+            Ui.Until(() => Info(viewer).Contains("px"));
+            Assert.True(Key(viewer, Keys.Right));
+            Assert.StartsWith("photo10.jpg   3 / 3", viewer.Text);
+            Key(viewer, Keys.Space);
+            Assert.StartsWith("a.webp", viewer.Text);
+            Key(viewer, Keys.Back);
+            Key(viewer, Keys.Prior);
+            Assert.StartsWith("photo2.png", viewer.Text);
+        }
+    }
+
+    [Fact]
+    public void ZoomAndRotateChangeThePicture()
+    {
+        using (var viewer = Open(Path.Combine(folder, "photo2.png")))
+        {
+            var view = Ui.Get<View>(viewer, "view");
+            Ui.Until(() => Info(viewer).Contains("px"));
+            Key(viewer, Keys.D1);
+            Assert.Equal(1f, Ui.Get<float>(view, "zoom"));
+            Key(viewer, Keys.Add);
+            Assert.Equal(1.25f, Ui.Get<float>(view, "zoom"));
+            Key(viewer, Keys.D0);
+            Assert.Equal(0f, Ui.Get<float>(view, "zoom"));
+            Key(viewer, Keys.R);
+            Assert.Equal(200, Ui.Get<Bitmap>(view, "picture").Width);
+        }
+    }
+
+    [Fact]
+    public void EditWithoutTheEditorSaysSoAndStays()
+    {
+        using (var viewer = Open(Path.Combine(folder, "photo2.png")))
+        {
+            Ui.Until(() => Info(viewer).Contains("px"));
+            Key(viewer, Keys.Return);
+            Assert.Contains("The editor is not installed.", Info(viewer));
+            Assert.True(viewer.Visible);
+        }
+    }
+
+    [Fact]
+    public void EditStartsTheEditorAndCloses()
+    {
+        string runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime");
+        Directory.CreateDirectory(runtime);
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../bin/runtime/pythonw.exe"), Path.Combine(runtime, "pythonw.exe"), true);
+        try
+        {
+            using (var viewer = Open(Path.Combine(folder, "photo2.png")))
+            {
+                Ui.Until(() => Info(viewer).Contains("px"));
+                Key(viewer, Keys.Return);
+                Assert.False(viewer.Visible);
+            }
+            string log = Path.Combine(runtime, "pythonw.log");
+            Assert.True(Ui.Until(() => File.Exists(log)));
+            Assert.Contains("app.pyw crop " + Path.Combine(folder, "photo2.png"), File.ReadAllText(log));
+        }
+        finally { Directory.Delete(runtime, true); }
+    }
+}
