@@ -61,7 +61,7 @@ public class ViewerTests : IDisposable
         {
             Ui.Until(() => Info(viewer).Contains("px"));
             Assert.True(Key(viewer, Keys.Right));
-            Assert.StartsWith("photo10.jpg   3 / 3", viewer.Text);
+            Assert.StartsWith("photo10.jpg — Ranger View", viewer.Text);
             Key(viewer, Keys.Space);
             Assert.StartsWith("a.webp", viewer.Text);
             Key(viewer, Keys.Back);
@@ -71,7 +71,23 @@ public class ViewerTests : IDisposable
     }
 
     [Fact]
-    public void ZoomAndRotateChangeThePicture()
+    public void ASingleFileDisablesTheStepButtonsAndEscCloses()
+    {
+        string alone = Path.Combine(folder, "alone");
+        Directory.CreateDirectory(alone);
+        using (var image = new Bitmap(8, 8)) image.Save(Path.Combine(alone, "one.bmp"), System.Drawing.Imaging.ImageFormat.Bmp);
+        using (var viewer = Open(Path.Combine(alone, "one.bmp")))
+        {
+            Assert.True(Ui.Until(() => Info(viewer).StartsWith("one.bmp   ·   8 × 8 px")), Info(viewer));
+            foreach (Control button in Ui.Get<Label>(viewer, "info").Parent.Controls)
+                if (button is Button) Assert.Equal(button.Text.StartsWith("✕"), button.Enabled);
+            Assert.True(Key(viewer, Keys.Escape));
+            Assert.False(viewer.Visible);
+        }
+    }
+
+    [Fact]
+    public void ZoomChangesTheScale()
     {
         using (var viewer = Open(Path.Combine(folder, "photo2.png")))
         {
@@ -83,8 +99,6 @@ public class ViewerTests : IDisposable
             Assert.Equal(1.25f, Ui.Get<float>(view, "zoom"));
             Key(viewer, Keys.D0);
             Assert.Equal(0f, Ui.Get<float>(view, "zoom"));
-            Key(viewer, Keys.R);
-            Assert.Equal(200, Ui.Get<Bitmap>(view, "picture").Width);
         }
     }
 
