@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
@@ -16,6 +17,27 @@ internal static class Ui
             System.Threading.Thread.Sleep(10);
         }
         return true;
+    }
+
+    // Answers the message boxes shown while run works, in turn, and gives back their texts.
+    public static List<string> Answer(Action run, params DialogResult[] answers)
+    {
+        var texts = new List<string>();
+        var timer = new Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms)
+                if (box.GetType().Name == "MessageBoxForm" && box.Visible && box.DialogResult == DialogResult.None)
+                {
+                    texts.Add(Get<string>(box, "msgbox_text"));
+                    box.DialogResult = texts.Count <= answers.Length ? answers[texts.Count - 1] : DialogResult.Cancel;
+                    break;
+                }
+        };
+        timer.Start();
+        try { run(); }
+        finally { timer.Dispose(); }
+        return texts;
     }
 
     public static T Get<T>(object owner, string field)

@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+// Runs Setup's Main from the built Setup.exe (with payload.zip) and the remover it installs, in the
+// throwaway home that build.sh gives the tests: Mono's registry and the install folder lie there.
+public class SetupTests
+{
+    private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../bin"));
+    private static readonly string Target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\RangerConverter");
+
+    private static int Run(string exe, params string[] args)
+    {
+        MethodInfo main = Assembly.LoadFrom(exe).GetType("Setup").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+        return (int)main.Invoke(null, new object[] { args });
+    }
+
+    private static string Value(string key, string name)
+    {
+        using (RegistryKey opened = Registry.CurrentUser.OpenSubKey(key))
+            return opened == null ? null : Convert.ToString(opened.GetValue(name));
+    }
+
+    [Fact]
+    public void InstallsRegistersAndTheInstalledRemoverTakesAllAway()
+    {
+        int code = 0;
+        var texts = Ui.Answer(() => code = Run(Path.Combine(Bin, "Setup.exe")), DialogResult.OK, DialogResult.OK);
+        Assert.Equal(0, code);
+        Assert.Equal(2, texts.Count);
+        Assert.Contains("Install Ranger Converter 1.6.1?", texts[0]);
+        Assert.Contains(Target, texts[0]);
+        Assert.StartsWith("Done.", texts[1]);
+        Assert.True(File.Exists(Path.Combine(Target, "RangerView.exe")));
+        Assert.True(File.Exists(Path.Combine(Target, "uninstall.exe")));
+        Assert.Equal("\"" + Path.Combine(Target, "launcher.exe") + "\" jpg \"%1\"", Value(@"Software\Classes\RangerConverter.Menu\shell\01jpg\command", ""));
+        Assert.Equal("Single", Value(@"Software\Classes\RangerConverter.Menu\shell\10crop", "MultiSelectModel"));
+        Assert.Equal("RangerConverter.Menu", Value(@"Software\Classes\SystemFileAssociations\.heic\shell\RangerConverter", "ExtendedSubCommandsKey"));
+        Assert.Equal("RangerConverter.VideoMenu", Value(@"Software\Classes\SystemFileAssociations\.mkv\shell\RangerConverter", "ExtendedSubCommandsKey"));
+        Assert.Equal("To WEBM", Value(@"Software\Classes\RangerConverter.VideoMenu\shell\03vwebm", "MUIVerb"));
+        Assert.Equal("RangerConverter.AudioMenu", Value(@"Software\Classes\SystemFileAssociations\.flac\shell\RangerConverter", "ExtendedSubCommandsKey"));
+        Assert.Equal("\"" + Path.Combine(Target, "RangerView.exe") + "\" \"%1\"", Value(@"Software\Classes\RangerView.Model\shell\open\command", ""));
+        Assert.Equal("", Value(@"Software\Classes\.mp3\OpenWithProgids", "RangerView.Audio"));
+        Assert.Equal("RangerView.Image", Value(@"Software\RangerConverter\Capabilities\FileAssociations", ".png"));
+        Assert.Equal(@"Software\RangerConverter\Capabilities", Value(@"Software\RegisteredApplications", "Ranger View"));
+        Assert.Equal("", Value(@"Software\Classes\Applications\RangerConverter.exe\SupportedTypes", ".wav"));
+        Assert.Equal("1.6.1", Value(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RangerConverter", "DisplayVersion"));
+        Assert.True(int.Parse(Value(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RangerConverter", "EstimatedSize")) > 100);
+
+        Assert.Equal(0, Run(Path.Combine(Target, "uninstall.exe"), "/silent"));
+        Assert.False(Directory.Exists(Target));
+        Assert.Null(Value(@"Software\Classes\RangerConverter.Menu\shell\01jpg", "MUIVerb"));
+        Assert.Null(Value(@"Software\Classes\SystemFileAssociations\.mkv\shell\RangerConverter", "MUIVerb"));
+        Assert.Null(Value(@"Software\Classes\RangerView.Model", ""));
+        Assert.Equal("", Value(@"Software\RegisteredApplications", "Ranger View"));
+        Assert.Null(Value(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RangerConverter", "DisplayVersion"));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\RangerConverter"));
+    }
+
+    [Fact]
+    public void CancelSilentAndUpdateDecideWhatIsAsked()
+    {
+        int code = 0;
+        Assert.Single(Ui.Answer(() => code = Run(Path.Combine(Bin, "Setup.exe")), DialogResult.Cancel));
+        Assert.Equal(1, code);
+        Assert.False(Directory.Exists(Target));
+
+        var texts = Ui.Answer(() => code = Run(Path.Combine(Bin, "Setup.exe"), "/update"), DialogResult.OK);
+        Assert.Equal(0, code);
+        Assert.StartsWith("Done.", Assert.Single(texts));
+
+        texts = Ui.Answer(() => code = Run(Path.Combine(Bin, "Setup.exe"), "/uninstall"), DialogResult.Cancel);
+        Assert.Equal(1, code);
+        Assert.StartsWith("Remove Ranger Converter?", Assert.Single(texts));
+        Assert.True(Directory.Exists(Target));
+
+        Assert.Empty(Ui.Answer(() => code = Run(Path.Combine(Bin, "Setup.exe"), "/uninstall", "/silent")));
+        Assert.Equal(0, code);
+        Assert.False(Directory.Exists(Target));
+    }
+
+    [Fact]
+    public void AnUnreadableWaitIsAFailure()
+    {
+        int code = 0;
+        Assert.Empty(Ui.Answer(() => code = Run(Path.Combine(Bin, "uninstall.exe"), "/wait", "soon", "/silent")));
+        Assert.Equal(2, code);
+        Assert.Contains("Close the Ranger Converter windows", Assert.Single(Ui.Answer(() => code = Run(Path.Combine(Bin, "uninstall.exe"), "/wait", "soon"), DialogResult.OK)));
+        Assert.Equal(2, code);
+    }
+}
