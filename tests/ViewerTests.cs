@@ -21,16 +21,16 @@ public class ViewerTests : IDisposable
 
     public void Dispose() { Directory.Delete(folder, true); }
 
-    private static Viewer Open(string path)
+    internal static Viewer Open(string path)
     {
         var viewer = (Viewer)typeof(Viewer).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(string) }, null).Invoke(new object[] { path });
         viewer.Show();
         return viewer;
     }
 
-    private static string Info(Viewer viewer) { return Ui.Get<Label>(viewer, "info").Text; }
+    internal static string Info(Viewer viewer) { return Ui.Get<Label>(viewer, "info").Text; }
 
-    private static bool Key(Viewer viewer, Keys key)
+    internal static bool Key(Viewer viewer, Keys key)
     {
         var message = new Message();
         var arguments = new object[] { message, key };
