@@ -102,7 +102,7 @@ internal class Tray : IDisposable {
 		// Low-level hook callbacks are delivered through the message loop of the thread that
 		// installed them. This thread keeps typing responsive while the UI thread sits in a
 		// capture dialog, and IsBackground keeps it from holding the process open.
-		new System.Threading.Thread(delegate {
+		new System.Threading.Thread(delegate () {
 			hook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, proc, Native.GetModuleHandle(null), 0);
 			mouseHook = Native.SetWindowsHookEx(Native.WH_MOUSE_LL, mouseProc, Native.GetModuleHandle(null), 0);
 			Application.Run();
@@ -112,14 +112,14 @@ internal class Tray : IDisposable {
 	private void BuildMenu() {
 		ContextMenuStrip m = icon.ContextMenuStrip;
 		m.Items.Clear();
-		m.Items.Add(L.T("Take screenshot", "Capturar tela", "Снимок экрана") + "\tPrtSc", null, delegate { StartCapture(Mode.Auto); }).Font = new Font(m.Font, FontStyle.Bold);
-		m.Items.Add(L.T("Area", "Área", "Область"), null, delegate { StartCapture(Mode.Region); });
-		m.Items.Add(L.T("Window", "Janela", "Окно") + "\tAlt+PrtSc", null, delegate { StartCapture(Mode.Window); });
-		m.Items.Add(L.T("Screen", "Tela", "Экран") + "\tShift+PrtSc", null, delegate { StartCapture(Mode.Screen); });
+		m.Items.Add(Localization.Localize("Take screenshot", "Capturar tela", "Снимок экрана") + "\tPrtSc", null, delegate { StartCapture(Mode.Auto); }).Font = new Font(m.Font, FontStyle.Bold);
+		m.Items.Add(Localization.Localize("Area", "Área", "Область"), null, delegate { StartCapture(Mode.Region); });
+		m.Items.Add(Localization.Localize("Window", "Janela", "Окно") + "\tAlt+PrtSc", null, delegate { StartCapture(Mode.Window); });
+		m.Items.Add(Localization.Localize("Screen", "Tela", "Экран") + "\tShift+PrtSc", null, delegate { StartCapture(Mode.Screen); });
 		m.Items.Add(new ToolStripSeparator());
-		ToolStripMenuItem intercept = new ToolStripMenuItem(L.T("Use the Print Screen key (instead of Windows)", "Usar a tecla Print Screen (no lugar do Windows)", "Клавиша Print Screen — для Ranger (вместо Windows)"));
+		ToolStripMenuItem intercept = new ToolStripMenuItem(Localization.Localize("Use the Print Screen key (instead of Windows)", "Usar a tecla Print Screen (no lugar do Windows)", "Клавиша Print Screen — для Ranger (вместо Windows)"));
 		intercept.Checked = this.intercept;
-		intercept.ToolTipText = L.T("When off, Print Screen works as usual in Windows; Ctrl+Alt+S still takes a screenshot.", "Desligado, o Print Screen funciona como no Windows; Ctrl+Alt+S continua capturando.", "Если выключено, Print Screen работает как обычно в Windows, а снимок делается по Ctrl+Alt+S.");
+		intercept.ToolTipText = Localization.Localize("When off, Print Screen works as usual in Windows; Ctrl+Alt+S still takes a screenshot.", "Desligado, o Print Screen funciona como no Windows; Ctrl+Alt+S continua capturando.", "Если выключено, Print Screen работает как обычно в Windows, а снимок делается по Ctrl+Alt+S.");
 		// The toggle changes only the field and the stored option; the check mark and the icon
 		// text catch up when the menu is rebuilt.
 		intercept.Click += delegate {
@@ -128,43 +128,43 @@ internal class Tray : IDisposable {
 		};
 		m.Items.Add(intercept);
 		// The folder is created first so that Explorer always opens a folder that exists.
-		m.Items.Add(L.T("Open screenshots folder", "Abrir pasta de capturas", "Открыть папку снимков"), null, delegate { Directory.CreateDirectory(Options.Folder); Process.Start("explorer.exe", "\"" + Options.Folder + "\""); });
+		m.Items.Add(Localization.Localize("Open screenshots folder", "Abrir pasta de capturas", "Открыть папку снимков"), null, delegate { Directory.CreateDirectory(Options.Folder); Process.Start("explorer.exe", "\"" + Options.Folder + "\""); });
 		m.Items.Add(new ToolStripSeparator());
-		ToolStripMenuItem sounds = new ToolStripMenuItem(L.T("Sound on keyboard layout change", "Som ao mudar o idioma do teclado", "Звук при смене раскладки"));
+		ToolStripMenuItem sounds = new ToolStripMenuItem(Localization.Localize("Sound on keyboard layout change", "Som ao mudar o idioma do teclado", "Звук при смене раскладки"));
 		sounds.Checked = layouts.Enabled;
 		sounds.Click += delegate {
 			layouts.Enabled = !layouts.Enabled;
 			Options.LayoutSounds = layouts.Enabled;
 		};
 		m.Items.Add(sounds);
-		ToolStripMenuItem auto = new ToolStripMenuItem(L.T("Auto-switch layout: Russian ↔ Portuguese", "Trocar o teclado sozinho: russo ↔ português", "Автопереключение раскладки: русский ↔ португальский"));
+		ToolStripMenuItem auto = new ToolStripMenuItem(Localization.Localize("Auto-switch layout: Russian ↔ Portuguese", "Trocar o teclado sozinho: russo ↔ português", "Автопереключение раскладки: русский ↔ португальский"));
 		auto.Checked = Options.AutoSwitch;
 		// The item is disabled, with a tooltip listing what is needed, when the switcher is not
 		// available.
 		auto.Enabled = switcher.Available;
 		auto.ToolTipText = switcher.Available
-			? L.T("A word typed in the wrong layout (ghbdtn, сфыф) is retyped correctly and the layout is switched.", "A palavra digitada no teclado errado (ghbdtn, сфыф) é redigitada certa e o teclado é trocado.", "Слово, набранное не в той раскладке (ghbdtn, сфыф), перепечатывается правильно, а раскладка переключается.")
-			: L.T("Needs the Russian and Portuguese keyboards and spell checking for both languages in Windows.", "Precisa dos teclados russo e português e da verificação ortográfica dos dois idiomas no Windows.", "Нужны русская и португальская раскладки и проверка орфографии Windows для обоих языков.");
+			? Localization.Localize("A word typed in the wrong layout (ghbdtn, сфыф) is retyped correctly and the layout is switched.", "A palavra digitada no teclado errado (ghbdtn, сфыф) é redigitada certa e o teclado é trocado.", "Слово, набранное не в той раскладке (ghbdtn, сфыф), перепечатывается правильно, а раскладка переключается.")
+			: Localization.Localize("Needs the Russian and Portuguese keyboards and spell checking for both languages in Windows.", "Precisa dos teclados russo e português e da verificação ortográfica dos dois idiomas no Windows.", "Нужны русская и португальская раскладки и проверка орфографии Windows для обоих языков.");
 		auto.Click += delegate { Options.AutoSwitch = !Options.AutoSwitch; };
 		m.Items.Add(auto);
-		ToolStripMenuItem shotSound = new ToolStripMenuItem(L.T("Sound on screenshot", "Som ao capturar", "Звук снимка экрана"));
+		ToolStripMenuItem shotSound = new ToolStripMenuItem(Localization.Localize("Sound on screenshot", "Som ao capturar", "Звук снимка экрана"));
 		shotSound.Checked = this.shotSound;
 		shotSound.Click += delegate { this.shotSound = !this.shotSound; Options.ShotSound = this.shotSound; };
 		m.Items.Add(shotSound);
-		ToolStripMenuItem list = new ToolStripMenuItem(L.T("Listen to the sounds", "Ouvir os sons", "Прослушать звуки"));
-		list.DropDownItems.Add(L.T("Russian", "Russo", "Русский"), null, delegate { Sounds.Play(Cue.Russian); });
-		list.DropDownItems.Add(L.T("English", "Inglês", "Английский"), null, delegate { Sounds.Play(Cue.English); });
-		list.DropDownItems.Add(L.T("Portuguese", "Português", "Португальский"), null, delegate { Sounds.Play(Cue.Portuguese); });
+		ToolStripMenuItem list = new ToolStripMenuItem(Localization.Localize("Listen to the sounds", "Ouvir os sons", "Прослушать звуки"));
+		list.DropDownItems.Add(Localization.Localize("Russian", "Russo", "Русский"), null, delegate { Sounds.Play(Cue.Russian); });
+		list.DropDownItems.Add(Localization.Localize("English", "Inglês", "Английский"), null, delegate { Sounds.Play(Cue.English); });
+		list.DropDownItems.Add(Localization.Localize("Portuguese", "Português", "Португальский"), null, delegate { Sounds.Play(Cue.Portuguese); });
 		list.DropDownItems.Add("Print Screen", null, delegate { Sounds.Play(Cue.Shot); });
 		m.Items.Add(list);
-		m.Items.Add(L.T("Open files with Ranger View…", "Abrir arquivos com o Ranger View…", "Открывать файлы в Ranger View…"), null, delegate { Open(new ProcessStartInfo("ms-settings:defaultapps?registeredAppUser=Ranger%20View")); });
+		m.Items.Add(Localization.Localize("Open files with Ranger View…", "Abrir arquivos com o Ranger View…", "Открывать файлы в Ranger View…"), null, delegate { Open(new ProcessStartInfo("ms-settings:defaultapps?registeredAppUser=Ranger%20View")); });
 		m.Items.Add(new ToolStripSeparator());
-		m.Items.Add(L.T("Settings…", "Configurações…", "Настройки…"), null, delegate { RunConverter("settings"); });
-		m.Items.Add(L.T("Check for updates", "Verificar atualizações", "Проверить обновления"), null, delegate { CheckUpdates("update"); });
-		m.Items.Add(L.T("About", "Sobre", "О программе"), null, delegate { RunConverter("about"); });
-		m.Items.Add(L.T("Program website", "Site do programa", "Сайт программы"), null, delegate { Open(new ProcessStartInfo("https://tools.converter-site.example/app/converter/")); });
+		m.Items.Add(Localization.Localize("Settings…", "Configurações…", "Настройки…"), null, delegate { RunConverter("settings"); });
+		m.Items.Add(Localization.Localize("Check for updates", "Verificar atualizações", "Проверить обновления"), null, delegate { CheckUpdates("update"); });
+		m.Items.Add(Localization.Localize("About", "Sobre", "О программе"), null, delegate { RunConverter("about"); });
+		m.Items.Add(Localization.Localize("Program website", "Site do programa", "Сайт программы"), null, delegate { Open(new ProcessStartInfo("https://tools.converter-site.example/app/converter/")); });
 		m.Items.Add(new ToolStripSeparator());
-		m.Items.Add(L.T("Quit Ranger Capture", "Sair do Ranger Capture", "Выйти из Ranger Capture"), null, (s, e) => Application.Exit());
+		m.Items.Add(Localization.Localize("Quit Ranger Capture", "Sair do Ranger Capture", "Выйти из Ranger Capture"), null, (s, e) => Application.Exit());
 		icon.Text = "Ranger Capture — " + (this.intercept ? "PrtSc" : "Ctrl+Alt+S");
 	}
 
