@@ -5,7 +5,8 @@ set -e
 cd "$(dirname "$0")"
 mkdir -p bin/runtime bin/path
 cp stubs/powershell.exe bin/path/
-gcc -shared -fPIC -O2 -Wall -o bin/libwinstub.so stubs/win/*.c -lX11 -lGL -lpthread
+cp stubs/explorer.exe bin/path/
+gcc -shared -fPIC -O2 -Wall -o bin/libwinstub.so stubs/win/*.c -lX11 -lXtst -lGL -lhunspell -lpthread
 mcs -nologo -out:bin/runtime/pythonw.exe stubs/pythonw.cs
 cp bin/runtime/pythonw.exe 'bin/runtime\pythonw.exe'
 cp stubs/step.js bin/runtime/

@@ -47,6 +47,8 @@ internal static class Ui
 
     public static object Call(object owner, string method, params object[] arguments)
     {
-        return owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(owner, arguments);
+        // A Type as the owner calls a static method of that type.
+        Type type = owner as Type ?? owner.GetType();
+        return type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(owner is Type ? null : owner, arguments);
     }
 }

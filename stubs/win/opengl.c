@@ -1,6 +1,6 @@
 /*
  * Stand-in for the WGL side of opengl32.dll and for GetDC, ChoosePixelFormat, SetPixelFormat and
- * SwapBuffers: a small layer over GLX on the control's X window (under Mono a control's Handle is
+ * SwapBuffers (GetDC(0) stands for the screen): a small layer over GLX on the control's X window (under Mono a control's Handle is
  * its X window, whose first child is the client area that shows). The gl* calls themselves are
  * Mesa's libGL, found through this library's dependencies.
  */
@@ -29,9 +29,11 @@ static Window Client(Window window)
 	return found;
 }
 
+/* GetDC(0) is the screen, which BitBlt in screen.c copies from. */
 intptr_t GetDC(intptr_t window)
 {
-	if (!window || !Open()) return 0;
+	if (!Open()) return 0;
+	if (!window) return -1;
 	Dc *dc = calloc(1, sizeof(Dc));
 	dc->window = Client((Window)window);
 	return (intptr_t)dc;

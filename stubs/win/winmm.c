@@ -2,6 +2,7 @@
  * Stand-in for the waveOut part of winmm.dll: a sound device that takes PCM buffers, plays them at
  * the real-time rate of their format (consuming them in 10 ms slices), sets each header's done flag
  * when its buffer has played, reports the position in bytes and honours pause, restart and reset.
+ * PlaySound plays a WAV held in memory through such a device.
  * What it plays is appended, as raw PCM, to the file named by RANGER_WAVE_FILE when that is set.
  */
 #include <stdint.h>
@@ -149,4 +150,41 @@ int waveOutClose(intptr_t device)
 	pthread_cond_destroy(&d->wake);
 	free(d);
 	return 0;
+}
+
+/* PlaySound with SND_MEMORY: the WAV's data goes to a waveOut device of its own format; with SND_ASYNC
+ * a thread of its own waits for it to end and closes the device. */
+static void *Finish(void *argument)
+{
+	Header *h = argument;
+	struct timespec wait = { 0, 10000000 };
+	while (!(h->flags & Done)) nanosleep(&wait, NULL);
+	waveOutClose((intptr_t)h->reserved);
+	free(h);
+	return NULL;
+}
+
+int PlaySound(const char *sound, intptr_t module, int flags)
+{
+	(void)module;
+	uint32_t total, at = 12, size;
+	const char *format = NULL;
+	if (!sound || !(flags & 4) || memcmp(sound, "RIFF", 4) || memcmp(sound + 8, "WAVE", 4)) return 0;
+	memcpy(&total, sound + 4, 4);
+	for (; at + 8 <= total + 8; at += 8 + size + (size & 1)) {
+		memcpy(&size, sound + at + 4, 4);
+		if (!memcmp(sound + at, "fmt ", 4)) format = sound + at + 8;
+		else if (!memcmp(sound + at, "data", 4) && format) break;
+	}
+	intptr_t device;
+	if (!format || at + 8 > total + 8 || waveOutOpen(&device, -1, (const uint8_t *)format, 0, 0, 0)) return 0;
+	Header *h = calloc(1, sizeof(Header));
+	h->data = (char *)sound + at + 8;
+	h->length = size;
+	h->reserved = (uintptr_t)device;
+	waveOutWrite(device, h, sizeof(Header));
+	pthread_t thread;
+	pthread_create(&thread, NULL, Finish, h);
+	if (flags & 1) pthread_detach(thread); else pthread_join(thread, NULL);
+	return 1;
 }
