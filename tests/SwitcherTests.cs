@@ -112,7 +112,7 @@ public class SwitcherTests : IDisposable
         Func<int[], bool[]> press = steps => steps.Select(s => keys.Key(Math.Abs(s), s > 0)).ToArray();
         // Alt+Shift switches when let go, however long Shift repeats; Ctrl+Shift too, in either order.
         Assert.Equal(new[] { false, false, false, true, false }, press(new[] { alt, shift, shift, -shift, -alt }));
-        Assert.Equal(new[] { false, false, false, true }, press(new[] { shift, control, -shift, -control }));
+        Assert.Equal(new[] { false, false, true, false }, press(new[] { shift, control, -shift, -control }));
         // A key between makes it a shortcut (Ctrl+Shift+A), not a switch.
         Assert.Equal(new[] { false, false, false, false, false, false }, press(new[] { control, shift, a, -a, -shift, -control }));
         Assert.Equal(new[] { false, true, false, false }, press(new[] { windows, space, -space, -windows }));

@@ -94,6 +94,16 @@ static int Group(void)
 	return XkbGetState(Open(), XkbUseCoreKbd, &state) == Success ? state.group : 0;
 }
 
+/* A key's symbol in a group, as XKB gives it: a key with fewer groups (space has one) wraps to its
+ * first, and a level the key lacks falls back to the first. */
+static KeySym Sym(int code, int group, int level)
+{
+	KeySym sym = XkbKeycodeToKeysym(display, code, group, level);
+	if (sym == NoSymbol) sym = XkbKeycodeToKeysym(display, code, 0, level);
+	if (sym == NoSymbol && level) sym = Sym(code, group, 0);
+	return sym;
+}
+
 static void Key(int code, int down)
 {
 	injected++;
@@ -115,7 +125,7 @@ static void Recorded(XPointer closure, XRecordInterceptData *data)
 			KeyHook k = { vkOf[detail], (uint32_t)detail - 8, (injected > 0 ? 0x10 : 0) | (type == KeyRelease ? 0x80 : 0) | (alt ? 0x20 : 0), time, 0 };
 			int message = (type == KeyPress ? 0x100 : 0x101) + (alt && !(state & ControlMask) ? 4 : 0);
 			if (keyboard(0, message, &k) && type == KeyPress) {
-				KeySym sym = XkbKeycodeToKeysym(Open(), detail, Group(), (state & ShiftMask) ? 1 : 0);
+				KeySym sym = Sym(detail, Group(), (state & ShiftMask) ? 1 : 0);
 				if (Unicode(sym) || sym == XK_Return || sym == XK_Tab) {
 					int back = CodeOf(0x08);
 					Key(back, 1); Key(back, 0);
@@ -134,29 +144,38 @@ static void Recorded(XPointer closure, XRecordInterceptData *data)
 	XRecordFreeData(data);
 }
 
+/* The recording runs while a hook is set: removing the last one disables the context, which ends the
+ * thread (so that no thread of the process stays blocked in the X server). */
+static Display *control;
+static XRecordContext context;
+static pthread_t recorder;
+static int recording;
+
 static void *Record(void *argument)
 {
 	(void)argument;
-	Display *control = XOpenDisplay(NULL), *data = XOpenDisplay(NULL);
-	if (!control || !data) return NULL;
-	XRecordClientSpec clients = XRecordAllClients;
-	XRecordRange *range = XRecordAllocRange();
-	range->device_events.first = KeyPress;
-	range->device_events.last = MotionNotify;
-	XRecordContext context = XRecordCreateContext(control, 0, &clients, 1, &range, 1);
-	XSync(control, False);
-	XRecordEnableContext(data, context, Recorded, NULL);
+	Display *data = XOpenDisplay(NULL);
+	if (data) XRecordEnableContext(data, context, Recorded, NULL);
+	if (data) XCloseDisplay(data);
 	return NULL;
 }
 
 intptr_t SetWindowsHookEx(int id, HookProc proc, intptr_t module, uint32_t thread)
 {
-	static pthread_t recorder;
 	(void)module; (void)thread;
 	if (!Open() || (id != 13 && id != 14)) return 0;
 	pthread_mutex_lock(&lock);
-	if (!recorder) pthread_create(&recorder, NULL, Record, NULL);
 	if (id == 13) keyboard = proc; else mouse = proc;
+	if (!control && (control = XOpenDisplay(NULL))) {
+		XRecordClientSpec clients = XRecordAllClients;
+		XRecordRange *range = XRecordAllocRange();
+		range->device_events.first = KeyPress;
+		range->device_events.last = MotionNotify;
+		context = XRecordCreateContext(control, 0, &clients, 1, &range, 1);
+		XFree(range);
+		XSync(control, False);
+	}
+	if (control && !recording) recording = !pthread_create(&recorder, NULL, Record, NULL);
 	pthread_mutex_unlock(&lock);
 	return id;
 }
@@ -166,7 +185,14 @@ int UnhookWindowsHookEx(intptr_t hook)
 	pthread_mutex_lock(&lock);
 	if (hook == 13) keyboard = NULL;
 	if (hook == 14) mouse = NULL;
+	int stop = recording && !keyboard && !mouse;
+	if (stop) {
+		XRecordDisableContext(control, context);
+		XSync(control, False);
+		recording = 0;
+	}
 	pthread_mutex_unlock(&lock);
+	if (stop) pthread_join(recorder, NULL);
 	return hook == 13 || hook == 14;
 }
 
@@ -254,7 +280,7 @@ int ToUnicodeEx(unsigned vk, unsigned scan, const unsigned char *state, uint16_t
 	(void)scan; (void)flags;
 	int group = GroupOf(hkl), code = CodeOf(vk);
 	if (group < 0 || !code || size < 1) return 0;
-	uint32_t c = Unicode(XkbKeycodeToKeysym(display, code, group, (state[0x10] & 0x80) ? 1 : 0));
+	uint32_t c = Unicode(Sym(code, group, (state[0x10] & 0x80) ? 1 : 0));
 	if (!c || c > 0xFFFF) return 0;
 	text[0] = (uint16_t)c;
 	return 1;
