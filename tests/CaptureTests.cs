@@ -53,7 +53,8 @@ public class CaptureTests : IDisposable
         return items.First(i => i.Text != null && i.Text.StartsWith(text));
     }
 
-    private string[] Shots() { return Directory.Exists(Options.Folder) ? Directory.GetFiles(Options.Folder, "*.png") : new string[0]; }
+    // Oldest first.
+    private string[] Shots() { return Directory.Exists(Options.Folder) ? Directory.GetFiles(Options.Folder, "*.png").OrderBy(File.GetLastWriteTimeUtc).ToArray() : new string[0]; }
 
     internal long Played() { return File.Exists(wave) ? new FileInfo(wave).Length : 0; }
 
@@ -175,11 +176,12 @@ public class CaptureTests : IDisposable
             Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Text == Path.GetFileName(Shots()[0]));
             Assert.True(Ui.Until(() => Played() == 800));
             foreach (Form preview in Application.OpenForms.Cast<Form>().Where(f => f.Text.EndsWith(".png")).ToList()) preview.Close();
+            Ui.Until(() => false, 300);
 
             // Alt+Print Screen takes the window under the pointer (the X focus follows it here).
             X.Keys("Alt_L", "Print");
             Assert.True(Ui.Until(() => Shots().Length == 2));
-            using (Bitmap window = Load(Shots().First(f => f != Shots()[0])))
+            using (Bitmap window = Load(Shots()[1]))
             {
                 Assert.Equal(red.Size, window.Size);
                 Assert.Equal(Color.Red.ToArgb(), window.GetPixel(100, 75).ToArgb());
