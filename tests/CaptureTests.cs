@@ -333,7 +333,14 @@ public class CaptureTests : IDisposable
                 Item(tray, "Settings").PerformClick();
                 Item(tray, "About").PerformClick();
                 Assert.True(Ui.Until(() => File.Exists(log) && File.ReadAllLines(log).Length == 2));
+                // While a check still runs, another one does not start.
+                Process running = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false });
+                typeof(Tray).GetField("updater", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tray, running);
                 Item(tray, "Check for updates").PerformClick();
+                Ui.Until(() => false, 1000);
+                Assert.Equal(2, File.ReadAllLines(log).Length);
+                running.Kill();
+                running.WaitForExit();
                 Item(tray, "Check for updates").PerformClick();
                 var updates = Ui.Get<System.Windows.Forms.Timer>(tray, "updates");
                 Assert.Equal(60000, updates.Interval);
