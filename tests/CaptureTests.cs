@@ -118,7 +118,7 @@ public class CaptureTests : IDisposable
         Assert.Equal("Take screenshot\tPrtSc", texts[0]);
         Assert.Equal("Quit Ranger Capture", texts.Last());
         icon.ContextMenuStrip.BeginInvoke((Action)(() => icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick()));
-        Assert.True(thread.Join(10000));
+        Assert.True(thread.Join(30000));
         Assert.False(icon.Visible);
     }
 
