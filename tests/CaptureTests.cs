@@ -106,20 +106,24 @@ public class CaptureTests : IDisposable
     [Fact]
     public void StartShowsTheIconAndItsMenuAndQuitEndsTheLoop()
     {
-        Tray tray = null;
-        var thread = new Thread(() => { using (tray = new Tray()) Application.Run(); });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(SpinWait.SpinUntil(() => tray != null && Ui.Get<IntPtr>(tray, "hook") != IntPtr.Zero, 10000));
-        NotifyIcon icon = Ui.Get<NotifyIcon>(tray, "icon");
-        Assert.True(icon.Visible);
-        Assert.Equal("Ranger Capture — PrtSc", icon.Text);
-        var texts = icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToList();
-        Assert.Equal("Take screenshot\tPrtSc", texts[0]);
-        Assert.Equal("Quit Ranger Capture", texts.Last());
-        icon.ContextMenuStrip.BeginInvoke((Action)(() => icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick()));
-        Assert.True(thread.Join(30000));
-        Assert.False(icon.Visible);
+        using (Tray tray = Start())
+        {
+            NotifyIcon icon = Ui.Get<NotifyIcon>(tray, "icon");
+            Assert.True(icon.Visible);
+            Assert.Equal("Ranger Capture — PrtSc", icon.Text);
+            var texts = icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToList();
+            Assert.Equal("Take screenshot\tPrtSc", texts[0]);
+            Assert.Equal("Quit Ranger Capture", texts.Last());
+            // Quit is clicked from within the loop that it ends, as Main runs it.
+            Ui.Get<Control>(tray, "ui").BeginInvoke((Action)(() => icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick()));
+            using (var guard = new System.Windows.Forms.Timer { Interval = 10000 })
+            {
+                guard.Tick += delegate { guard.Stop(); Application.ExitThread(); };
+                guard.Start();
+                Application.Run();
+                Assert.True(guard.Enabled);
+            }
+        }
     }
 
     [Fact]
@@ -322,11 +326,9 @@ public class CaptureTests : IDisposable
     [Fact]
     public void CompanionProgramsStartWithTheirModeAndOneUpdateCheckAtATime()
     {
-        // Mono turns the backslash of runtime\pythonw.exe into a slash, so the stand-in goes to runtime/.
-        string here = AppDomain.CurrentDomain.BaseDirectory, runtime = Path.Combine(here, "runtime"), log = Path.Combine(runtime, "pythonw.log");
-        Directory.CreateDirectory(runtime);
-        File.Copy(Path.Combine(here, "../../bin/runtime/pythonw.exe"), Path.Combine(runtime, "pythonw.exe"), true);
-        try
+        // Mono turns the backslash of runtime\pythonw.exe into a slash, so the stand-in in runtime/ answers.
+        string here = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(here, "runtime", "pythonw.log");
+        ViewerTests.Editor(() =>
         {
             using (Tray tray = Start())
             {
@@ -351,7 +353,6 @@ public class CaptureTests : IDisposable
                 string app = "-I -B " + Path.Combine(here, "app.pyw") + " ";
                 Assert.Equal(new[] { app + "about", app + "settings", app + "update", app + "update-auto" }, File.ReadAllLines(log).OrderBy(l => l));
             }
-        }
-        finally { Directory.Delete(runtime, true); }
+        }, 4);
     }
 }

@@ -84,4 +84,26 @@ public class MediaTests : IDisposable
         }
         finally { Environment.SetEnvironmentVariable("RANGER_WAVE_FILE", null); }
     }
+
+    [Fact]
+    public void EnterHandsModelsVideosAndSoundsToTheEditorInTheirModes()
+    {
+        string model = Path.Combine(folder, "part.obj"), clip = Clip(), tone = Make("tone.mp3", "-f lavfi -i sine=f=440:d=3");
+        File.WriteAllText(model, "v 0 0 0\nv 4 0 0\nv 0 2 1\nf 1 2 3\n");
+        string log = ViewerTests.Editor(() =>
+        {
+            foreach (string path in new[] { model, clip, tone })
+                using (var viewer = ViewerTests.Open(path))
+                {
+                    Assert.True(Ui.Until(() => ViewerTests.Info(viewer).Contains(path == model ? "triangle" : "0:03")), ViewerTests.Info(viewer));
+                    ViewerTests.Key(viewer, Keys.Return);
+                    // The model's frame is saved and its window stays; the player closes.
+                    Assert.Equal(path == model, viewer.Visible);
+                }
+        }, 3);
+        Assert.Contains("crop " + Path.Combine(folder, "part_view.png"), log);
+        Assert.Contains("vedit " + clip, log);
+        Assert.Contains("aedit " + tone, log);
+        Assert.True(File.Exists(Path.Combine(folder, "part_view.png")));
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -126,5 +127,32 @@ public class ModelTests : IDisposable
             Assert.True(Ui.Until(() => (Ui.Get<string>(view, "message") ?? "").StartsWith("Could not open this model.")));
             Assert.True(viewer.Visible);
         }
+    }
+
+    // STEP goes through runtime\pythonw.exe step.py beside the program, so the program runs as itself.
+    [Fact]
+    public void AStepModelIsConvertedWhenTheProgramOpensIt()
+    {
+        string step = Write("face.step", "ISO-10303-21;HEADER;FILE_DESCRIPTION((''),'2;1');FILE_NAME('','',(''),(''),'','','');FILE_SCHEMA(('AUTOMOTIVE_DESIGN'));ENDSEC;DATA;\n" +
+            "#1=APPLICATION_CONTEXT('');#2=PRODUCT_CONTEXT('',#1,'');#3=PRODUCT('f','f','',(#2));#4=PRODUCT_DEFINITION_FORMATION('','',#3);\n" +
+            "#5=PRODUCT_DEFINITION_CONTEXT('',#1,'');#6=PRODUCT_DEFINITION('','',#4,#5);#7=PRODUCT_DEFINITION_SHAPE('','',#6);#8=SHAPE_DEFINITION_REPRESENTATION(#7,#9);\n" +
+            "#9=MANIFOLD_SURFACE_SHAPE_REPRESENTATION('',(#30),#10);#10=(GEOMETRIC_REPRESENTATION_CONTEXT(3) GLOBAL_UNIT_ASSIGNED_CONTEXT((#11)) REPRESENTATION_CONTEXT('',''));\n" +
+            "#11=(LENGTH_UNIT() NAMED_UNIT(*) SI_UNIT(.MILLI.,.METRE.));#14=CARTESIAN_POINT('',(0.,0.,0.));#15=CARTESIAN_POINT('',(4.,0.,0.));#16=CARTESIAN_POINT('',(0.,2.,0.));\n" +
+            "#17=VERTEX_POINT('',#14);#18=VERTEX_POINT('',#15);#19=VERTEX_POINT('',#16);#20=POLYLINE('',(#14,#15));#21=POLYLINE('',(#15,#16));#22=POLYLINE('',(#16,#14));\n" +
+            "#23=EDGE_CURVE('',#17,#18,#20,.T.);#24=EDGE_CURVE('',#18,#19,#21,.T.);#25=EDGE_CURVE('',#19,#17,#22,.T.);#26=EDGE_LOOP('',(#40,#41,#42));\n" +
+            "#40=ORIENTED_EDGE('',*,*,#23,.T.);#41=ORIENTED_EDGE('',*,*,#24,.T.);#42=ORIENTED_EDGE('',*,*,#25,.T.);#27=FACE_OUTER_BOUND('',#26,.T.);\n" +
+            "#28=PLANE('',#29);#29=AXIS2_PLACEMENT_3D('',#14,$,$);#31=ADVANCED_FACE('',(#27),#28,.T.);#32=OPEN_SHELL('',(#31));#30=SHELL_BASED_SURFACE_MODEL('',(#32));\n" +
+            "ENDSEC;END-ISO-10303-21;\n");
+        string frame = Path.Combine(folder, "face_view.png");
+        using (var viewer = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../bin/RangerView.exe") + "\" \"" + step + "\"") { UseShellExecute = false }))
+        {
+            try
+            {
+                // The window covers the screen and takes the keys once the model is shown.
+                Assert.True(Ui.Until(() => { X.Move(new Point(300, 300)); X.Keys("Control_L", "s"); return Ui.Until(() => File.Exists(frame), 1000); }, 40000));
+            }
+            finally { viewer.Kill(); }
+        }
+        using (var image = new Bitmap(frame)) Assert.NotEqual(image.GetPixel(0, 0), image.GetPixel(image.Width / 2, image.Height / 2));
     }
 }

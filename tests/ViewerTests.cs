@@ -114,13 +114,25 @@ public class ViewerTests : IDisposable
         }
     }
 
-    [Fact]
-    public void EditStartsTheEditorAndCloses()
+    // Runs the steps with the editor stand-in installed beside the tests and gives back what it was started with.
+    internal static string Editor(Action steps, int starts = 1)
     {
-        string runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime");
+        string runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime"), log = Path.Combine(runtime, "pythonw.log");
         Directory.CreateDirectory(runtime);
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../bin/runtime/pythonw.exe"), Path.Combine(runtime, "pythonw.exe"), true);
         try
+        {
+            steps();
+            Assert.True(Ui.Until(() => File.Exists(log) && File.ReadAllLines(log).Length == starts));
+            return File.ReadAllText(log);
+        }
+        finally { Directory.Delete(runtime, true); }
+    }
+
+    [Fact]
+    public void EditStartsTheEditorAndCloses()
+    {
+        string log = Editor(() =>
         {
             using (var viewer = Open(Path.Combine(folder, "photo2.png")))
             {
@@ -128,10 +140,7 @@ public class ViewerTests : IDisposable
                 Key(viewer, Keys.Return);
                 Assert.False(viewer.Visible);
             }
-            string log = Path.Combine(runtime, "pythonw.log");
-            Assert.True(Ui.Until(() => File.Exists(log)));
-            Assert.Contains("app.pyw crop " + Path.Combine(folder, "photo2.png"), File.ReadAllText(log));
-        }
-        finally { Directory.Delete(runtime, true); }
+        });
+        Assert.Contains("app.pyw crop " + Path.Combine(folder, "photo2.png"), log);
     }
 }

@@ -301,6 +301,7 @@ internal class Tray : IDisposable {
 		if (mouseHook != IntPtr.Zero) Native.UnhookWindowsHookEx(mouseHook);
 		updates.Dispose();
 		layouts.Dispose();
+		switcher.Dispose();
 		icon.Visible = false;
 		icon.Dispose();
 	}

@@ -9,10 +9,11 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 
-internal class Switcher {
+internal class Switcher : IDisposable {
 	public readonly bool Available;
 	private readonly Control ui;
 	private readonly Action gesture;
@@ -39,6 +40,7 @@ internal class Switcher {
 			if (Native.CoCreateInstance(ref type, IntPtr.Zero, 1, ref iid, out factory) != 0) return;
 			russianWords = Checker(factory, russian);
 			portugueseWords = Checker(factory, portuguese);
+			Marshal.ReleaseComObject(factory);
 		} catch (Exception) {
 			return;
 		}
@@ -49,6 +51,13 @@ internal class Switcher {
 	private static Native.ISpellChecker Checker(Native.ISpellCheckerFactory factory, IntPtr layout) {
 		string language = new CultureInfo((int)((long)layout & 0xFFFF)).Name;
 		return factory.IsSupported(language) ? factory.CreateSpellChecker(language) : null;
+	}
+
+	/// <summary>Lets the spell checkers go now: left to the finalizer, their release would be posted to
+	/// the UI thread's message loop, which has ended by then.</summary>
+	public void Dispose() {
+		if (russianWords != null) Marshal.ReleaseComObject(russianWords);
+		if (portugueseWords != null) Marshal.ReleaseComObject(portugueseWords);
 	}
 
 	/// <summary>Forgets the word, e.g. after a click that may have moved the caret.</summary>
@@ -92,7 +101,7 @@ internal class Switcher {
 		for (int i = 0; i < count; i++) Press(inputs, VK_BACK, 0, 0);
 		foreach (char c in text) Press(inputs, 0, c, Native.KEYEVENTF_UNICODE);
 		Press(inputs, (ushort)end, 0, 0);
-		Native.SendInput(inputs.Count, inputs.ToArray(), System.Runtime.InteropServices.Marshal.SizeOf(typeof(Native.INPUT)));
+		Native.SendInput(inputs.Count, inputs.ToArray(), Marshal.SizeOf(typeof(Native.INPUT)));
 		gesture();
 	}
 
@@ -124,8 +133,10 @@ internal class Switcher {
 	/// <summary>Whether the checker finds no error in the word.</summary>
 	private static bool Spelled(Native.ISpellChecker checker, string text) {
 		IntPtr error;
-		bool none = checker.Check(text).Next(out error) != 0;
-		if (error != IntPtr.Zero) System.Runtime.InteropServices.Marshal.Release(error);
+		Native.IEnumSpellingError errors = checker.Check(text);
+		bool none = errors.Next(out error) != 0;
+		if (error != IntPtr.Zero) Marshal.Release(error);
+		Marshal.ReleaseComObject(errors);
 		return none;
 	}
 }
