@@ -1,5 +1,6 @@
 // Stand-in for the bundled step.py: converts a STEP or IGES model (IN) into a GLB (OUT) with the
-// npm package occt-import-js. Millimetres become the metres of glTF. Exits 1 when it cannot.
+// npm package occt-import-js. Millimetres become the metres of glTF, and STEP's Z-up axes glTF's
+// Y-up (x, z, -y). Exits 1 when it cannot.
 const fs = require('fs');
 const [input, output] = process.argv.slice(2);
 
@@ -10,7 +11,8 @@ require('occt-import-js')().then(occt => {
   const positions = [], indices = [];
   for (const mesh of result.meshes) {
     const base = positions.length / 3;
-    for (const value of mesh.attributes.position.array) positions.push(value / 1000);
+    const p = mesh.attributes.position.array;
+    for (let i = 0; i < p.length; i += 3) positions.push(p[i] / 1000, p[i + 2] / 1000, -p[i + 1] / 1000);
     for (const index of mesh.index.array) indices.push(base + index);
   }
   const vertexBytes = Buffer.from(new Float32Array(positions).buffer);

@@ -150,6 +150,9 @@ public class ModelTests : IDisposable
             {
                 // The window covers the screen and takes the keys once the model is shown.
                 Assert.True(Ui.Until(() => { X.Move(new Point(300, 300)); X.Keys("Control_L", "s"); return Ui.Until(() => File.Exists(frame), 1000); }, 40000));
+                // STEP is Z-up like the viewer: the face in the XY plane is 4 mm wide, 2 mm deep and flat.
+                // once the notice of the saved frame has gone
+                Assert.True(Ui.Until(() => X.WindowNames().Contains("face.step   ·   4 × 2 × 0   ·   1 triangles")));
             }
             finally { viewer.Kill(); }
         }

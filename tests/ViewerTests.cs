@@ -55,6 +55,21 @@ public class ViewerTests : IDisposable
     }
 
     [Fact]
+    public void RTurnsThePictureAQuarterTurn()
+    {
+        foreach (string name in new[] { "photo2.png", "a.webp" })
+            using (var viewer = Open(Path.Combine(folder, name)))
+            {
+                Assert.True(Ui.Until(() => Info(viewer).Contains("px")), Info(viewer));
+                Func<Bitmap> picture = () => Ui.Get<Bitmap>(Ui.Get<View>(viewer, "view"), "picture");
+                Size before = picture().Size;
+                Key(viewer, Keys.R);
+                Ui.Until(() => false, 300);
+                Assert.Equal(new Size(before.Height, before.Width), picture().Size);
+            }
+    }
+
+    [Fact]
     public void KeysStepThroughTheFolderInNaturalOrder()
     {
         using (var viewer = Open(Path.Combine(folder, "photo2.png")))

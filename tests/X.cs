@@ -46,6 +46,13 @@ internal static class X
         Send(() => XTestFakeButtonEvent(display, 1, false, UIntPtr.Zero));
     }
 
+    // The names of all windows; Mono names each control's X window after its text.
+    public static string WindowNames()
+    {
+        var info = new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
+        using (var xwininfo = Process.Start(info)) return xwininfo.StandardOutput.ReadToEnd();
+    }
+
     // The X server drops its keymap when its last client leaves, so this runs while the tests' own
     // WinForms connection is open.
     public static void Layouts(string layouts)

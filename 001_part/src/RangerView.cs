@@ -502,8 +502,8 @@ internal class ImageView : View
 		using (original)
 		{
 		    Orient(original);
-		    // drawn into a copy of its own in premultiplied ARGB
-		    var copy = new Bitmap(original.Width, original.Height, PixelFormat.Format32bppPArgb);
+		    // drawn into a copy of its own in ARGB, which GDI+ can also turn with R
+		    var copy = new Bitmap(original.Width, original.Height, PixelFormat.Format32bppArgb);
 		    using (var g = Graphics.FromImage(copy))
 			g.DrawImage(original, 0, 0, original.Width, original.Height);
 		    return copy;

@@ -182,9 +182,9 @@ internal sealed class VideoView : View
     private int request;
     /// <summary>
     /// This is the TickCount of the last seek restart, used to space restarts at least 150 ms
-    /// apart.
+    /// apart; it starts in the past, so the first seek runs whatever the uptime.
     /// </summary>
-    private int seekAt;
+    private int seekAt = Environment.TickCount - 1000;
     private double? wanted;   // a move waiting to be made, worked out from where the bar was
 
     public override string Hint { get { return Localization.Localize("Space — play/pause · ← → 5 s · ↑ ↓ volume · M — mute · Enter — edit",
