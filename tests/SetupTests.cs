@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -10,7 +12,7 @@ using Xunit;
 public class SetupTests
 {
     private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../bin"));
-    private static readonly string Target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\RangerConverter");
+    private static readonly string Target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "RangerConverter");
 
     private static int Run(string exe, params string[] args)
     {
@@ -22,6 +24,16 @@ public class SetupTests
     {
         using (RegistryKey opened = Registry.CurrentUser.OpenSubKey(key))
             return opened == null ? null : Convert.ToString(opened.GetValue(name));
+    }
+
+    // Whether a process runs the file: under Mono its command line names it.
+    private static bool Runs(string exe)
+    {
+        return Directory.GetDirectories("/proc").Any(process =>
+        {
+            try { return File.ReadAllText(process + "/cmdline").Split('\0').Contains(exe); }
+            catch (Exception) { return false; }
+        });
     }
 
     [Fact]
@@ -49,9 +61,14 @@ public class SetupTests
         Assert.Equal("", Value(@"Software\Classes\Applications\RangerConverter.exe\SupportedTypes", ".wav"));
         Assert.Equal("1.6.1", Value(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RangerConverter", "DisplayVersion"));
         Assert.True(int.Parse(Value(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RangerConverter", "EstimatedSize")) > 100);
+        Assert.True(Ui.Until(() => Runs(Path.Combine(Target, "RangerCapture.exe"))));
+        string viewer = Path.Combine(Target, "RangerView.exe");
+        Process.Start(new ProcessStartInfo("mono", "\"" + viewer + "\" \"" + Path.Combine(Target, "russian.wav") + "\"") { UseShellExecute = false });
+        Assert.True(Ui.Until(() => Runs(viewer)));
 
         Assert.Equal(0, Run(Path.Combine(Target, "uninstall.exe"), "/silent"));
         Assert.False(Directory.Exists(Target));
+        Assert.True(Ui.Until(() => !Runs(viewer) && !Runs(Path.Combine(Target, "RangerCapture.exe"))));
         Assert.Null(Value(@"Software\Classes\RangerConverter.Menu\shell\01jpg", "MUIVerb"));
         Assert.Null(Value(@"Software\Classes\SystemFileAssociations\.mkv\shell\RangerConverter", "MUIVerb"));
         Assert.Null(Value(@"Software\Classes\RangerView.Model", ""));
@@ -83,8 +100,15 @@ public class SetupTests
     }
 
     [Fact]
-    public void AnUnreadableWaitIsAFailure()
+    public void TheRemoverWaitsForTheProcessAndAnUnreadableWaitIsAFailure()
     {
+        // sleep is not this Mono's child, as the remover's parent is not.
+        var sleep = Process.Start(new ProcessStartInfo("sh", "-c 'sleep 2 & echo $!'") { UseShellExecute = false, RedirectStandardOutput = true });
+        string id = sleep.StandardOutput.ReadLine();
+        var watch = Stopwatch.StartNew();
+        Assert.Equal(0, Run(Path.Combine(Bin, "uninstall.exe"), "/wait", id, "/silent"));
+        Assert.InRange(watch.ElapsedMilliseconds, 1500, 9000);
+
         int code = 0;
         Assert.Empty(Ui.Answer(() => code = Run(Path.Combine(Bin, "uninstall.exe"), "/wait", "soon", "/silent")));
         Assert.Equal(2, code);

@@ -95,7 +95,7 @@ internal static class Setup
     /// Per-user folder under local application data; extraction, registration, deletion and
     /// RunningFromTarget all use this one path.
     /// </summary>
-    private static readonly string Target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\RangerConverter");
+    private static readonly string Target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "RangerConverter");
 
     // Ranger View
     private const string ViewerName = "Ranger View";
@@ -216,9 +216,14 @@ internal static class Setup
         // Unlike Has, this lookup is case-sensitive, and the process id must be the next argument.
         int index = Array.IndexOf(args, "/wait");
         if (index < 0 || index + 1 >= args.Length) return;
-        // Waits at most 10 seconds, then continues. A non-numeric id throws FormatException, which
-        // is not caught here and reaches Main.
-        try { Process.GetProcessById(int.Parse(args[index + 1])).WaitForExit(10000); }
+        // Waits at most 10 seconds, asking every 100 ms (Mono's WaitForExit does not wait for a
+        // process that it did not start), then continues. A non-numeric id throws FormatException,
+        // which is not caught here and reaches Main.
+        try
+        {
+            Process parent = Process.GetProcessById(int.Parse(args[index + 1]));
+            for (int waited = 0; waited < 10000 && !parent.HasExited; waited += 100) System.Threading.Thread.Sleep(100);
+        }
         catch (ArgumentException) { } // process already ended
     }
 
@@ -358,10 +363,17 @@ internal static class Setup
     {
         // Ends the helper processes so their files in Target are free before the folder is moved
         // or deleted. Each kill waits at most 5 seconds, and errors such as an already exited
-        // process are ignored.
+        // process are ignored. Under Mono a program bears mono's name, and its command line
+        // (/proc/ID/cmdline under Linux) names the file it runs.
         foreach (string name in new string[]{ "RangerCapture", "RangerView", "RangerCalc" })
-            foreach (Process process in Process.GetProcessesByName(name))
-                try { process.Kill(); process.WaitForExit(5000); } catch (Exception) {}
+            foreach (Process process in Process.GetProcesses())
+                try
+                {
+                    string commandLine = "/proc/" + process.Id + "/cmdline";
+                    if (string.Equals(process.ProcessName, name, StringComparison.OrdinalIgnoreCase) || File.Exists(commandLine) && Array.IndexOf(File.ReadAllText(commandLine).Split('\0'), Path.Combine(Target, name + ".exe")) >= 0)
+                    { process.Kill(); process.WaitForExit(5000); }
+                }
+                catch (Exception) {}
     }
 
     private static void StartCapture()
