@@ -70,7 +70,7 @@ public class CaptureTests : IDisposable
     // The steps run on another thread while this one pumps messages, so that they can answer the
     // picker while it sits in its modal loop; when they fail, the picker is closed and the failure
     // comes back here.
-    private static void Meanwhile(Tray tray, Action steps)
+    internal static void Meanwhile(Tray tray, Action steps)
     {
         Exception failed = null;
         var thread = new Thread(() =>
@@ -95,7 +95,7 @@ public class CaptureTests : IDisposable
         Ui.Get<Control>(tray, "ui").BeginInvoke((Action)found.PerformClick);
     }
 
-    private static void WhenPicking(Tray tray)
+    internal static void WhenPicking(Tray tray)
     {
         Assert.True(SpinWait.SpinUntil(() => { Picker p = Ui.Get<Picker>(tray, "picker"); return p != null && p.Visible; }, 10000));
         Thread.Sleep(400);
@@ -190,6 +190,24 @@ public class CaptureTests : IDisposable
                 Assert.Equal(red.Size, window.Size);
                 Assert.Equal(Color.Red.ToArgb(), window.GetPixel(100, 75).ToArgb());
             }
+        }
+    }
+
+    [Fact]
+    public void AScreenTakenFromTheMenuLeavesTheMenuOut()
+    {
+        Red();
+        using (Tray tray = Start())
+        {
+            ContextMenuStrip menu = Ui.Get<NotifyIcon>(tray, "icon").ContextMenuStrip;
+            menu.Show(new Point(110, 105));
+            Ui.Until(() => false, 500);
+            ToolStripItem screen = menu.Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith("Screen"));
+            // A click on the item's left end, over the red form.
+            var at = new Point(menu.Left + 10, menu.Top + screen.Bounds.Top + screen.Height / 2);
+            X.Drag(at, at);
+            Assert.True(Ui.Until(() => Shots().Length == 1));
+            using (Bitmap shot = Load(Shots()[0])) Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(at.X, at.Y).ToArgb());
         }
     }
 

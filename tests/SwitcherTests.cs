@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -44,6 +45,8 @@ public class SwitcherTests : IDisposable
         foreach (string key in keys.Split(' '))
         {
             if (key == "click") X.Drag(new Point(200, 100), new Point(200, 100));
+            // held while the switcher retypes
+            else if (key.StartsWith("held:")) { X.Key(key.Substring(5), true); Ui.Until(() => false, 300); X.Key(key.Substring(5), false); }
             else X.Keys(key);
             Ui.Until(() => false, 50);
         }
@@ -71,6 +74,30 @@ public class SwitcherTests : IDisposable
             Options.AutoSwitch = false;
             Type("g h b d t n space", "ghbdtn ");
             Assert.Equal(Cue.English, LayoutWatcher.CueOf(Native.Layout()));
+        }
+    }
+
+    [Fact]
+    public void EnterAndAHeldSpaceEndTheWordAndCtrlAltSTypesNothing()
+    {
+        Options.AutoSwitch = true;
+        using (Tray tray = CaptureTests.Start())
+        {
+            Use(Cue.Russian);
+            Type("c a s a Return", "casa\n");
+            Assert.Equal(Cue.Portuguese, LayoutWatcher.CueOf(Native.Layout()));
+            Use(Cue.Russian);
+            Type("c a s a held:space", "casa ");
+            // The hook takes Ctrl+Alt+S for a shot (Escape leaves the picker); xev, the program under
+            // the pointer, gets no BackSpace with it.
+            var xev = Process.Start(new ProcessStartInfo("xev", "-geometry 300x200+500+400 -event keyboard") { UseShellExecute = false, RedirectStandardOutput = true });
+            Ui.Until(() => false, 1000);
+            X.Move(new Point(600, 500));
+            CaptureTests.Meanwhile(tray, () => { X.Keys("Control_L", "Alt_L", "s"); CaptureTests.WhenPicking(tray); X.Keys("Escape"); });
+            xev.Kill();
+            string seen = xev.StandardOutput.ReadToEnd();
+            Assert.Contains("keysym 0x73, s)", seen);
+            Assert.DoesNotContain("BackSpace", seen);
         }
     }
 

@@ -33,6 +33,13 @@ internal static class X
         foreach (uint code in codes.Reverse()) Send(() => XTestFakeKeyEvent(display, code, false, UIntPtr.Zero));
     }
 
+    // Presses or lets go one key.
+    public static void Key(string name, bool down)
+    {
+        uint code = XKeysymToKeycode(display, XStringToKeysym(name));
+        Send(() => XTestFakeKeyEvent(display, code, down, UIntPtr.Zero));
+    }
+
     // Taps each key in turn: Type("g h b d t n space").
     public static void Type(string names) { foreach (string name in names.Split(' ')) Keys(name); }
 

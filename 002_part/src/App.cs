@@ -112,10 +112,10 @@ internal class Tray : IDisposable {
 	private void BuildMenu() {
 		ContextMenuStrip m = icon.ContextMenuStrip;
 		m.Items.Clear();
-		m.Items.Add(Localization.Localize("Take screenshot", "Capturar tela", "Снимок экрана") + "\tPrtSc", null, delegate { StartCapture(Mode.Auto); }).Font = new Font(m.Font, FontStyle.Bold);
-		m.Items.Add(Localization.Localize("Area", "Área", "Область"), null, delegate { StartCapture(Mode.Region); });
-		m.Items.Add(Localization.Localize("Window", "Janela", "Окно") + "\tAlt+PrtSc", null, delegate { StartCapture(Mode.Window); });
-		m.Items.Add(Localization.Localize("Screen", "Tela", "Экран") + "\tShift+PrtSc", null, delegate { StartCapture(Mode.Screen); });
+		m.Items.Add(Localization.Localize("Take screenshot", "Capturar tela", "Снимок экрана") + "\tPrtSc", null, delegate { StartCaptureLater(Mode.Auto); }).Font = new Font(m.Font, FontStyle.Bold);
+		m.Items.Add(Localization.Localize("Area", "Área", "Область"), null, delegate { StartCaptureLater(Mode.Region); });
+		m.Items.Add(Localization.Localize("Window", "Janela", "Окно") + "\tAlt+PrtSc", null, delegate { StartCaptureLater(Mode.Window); });
+		m.Items.Add(Localization.Localize("Screen", "Tela", "Экран") + "\tShift+PrtSc", null, delegate { StartCaptureLater(Mode.Screen); });
 		m.Items.Add(new ToolStripSeparator());
 		ToolStripMenuItem intercept = new ToolStripMenuItem(Localization.Localize("Use the Print Screen key (instead of Windows)", "Usar a tecla Print Screen (no lugar do Windows)", "Клавиша Print Screen — для Ranger (вместо Windows)"));
 		intercept.Checked = this.intercept;
@@ -256,6 +256,14 @@ internal class Tray : IDisposable {
 		int message = wParam.ToInt32();
 		if (code >= 0 && message != Native.WM_MOUSEMOVE) switcher.Reset();  // typed elsewhere
 		return Native.CallNextHookEx(mouseHook, code, wParam, lParam);
+	}
+
+	// From the menu the capture starts a quarter second later, once the menu has left the screen
+	// and the windows below have drawn again.
+	private void StartCaptureLater(Mode mode) {
+		Timer later = new Timer { Interval = 250 };
+		later.Tick += delegate { later.Dispose(); StartCapture(mode); };
+		later.Start();
 	}
 
 	private void StartCapture(Mode mode) {

@@ -5,7 +5,7 @@
  * the keyboard layouts (the XKB groups: an HKL per group from the layout names of the keymap,
  * switched with XkbLockGroup), ToUnicodeEx (the keysym of a key in a group) and SendInput (XTest).
  * X cannot withhold an event from the other clients, so a key-down that a hook swallows and that
- * typed a character is taken back with a BackSpace. Virtual-key codes follow the keys' places on
+ * typed a character (neither Ctrl nor Alt held) is taken back with a BackSpace. Virtual-key codes follow the keys' places on
  * the first (Latin) group, as Windows does for the US layout.
  */
 #include <stdint.h>
@@ -126,7 +126,7 @@ static void Recorded(XPointer closure, XRecordInterceptData *data)
 			int message = (type == KeyPress ? 0x100 : 0x101) + (alt && !(state & ControlMask) ? 4 : 0);
 			if (keyboard(0, message, &k) && type == KeyPress) {
 				KeySym sym = Sym(detail, Group(), (state & ShiftMask) ? 1 : 0);
-				if (Unicode(sym) || sym == XK_Return || sym == XK_Tab) {
+				if (!(state & (ControlMask | Mod1Mask)) && (Unicode(sym) || sym == XK_Return || sym == XK_Tab)) {
 					int back = CodeOf(0x08);
 					Key(back, 1); Key(back, 0);
 					XFlush(display);
@@ -280,7 +280,8 @@ int ToUnicodeEx(unsigned vk, unsigned scan, const unsigned char *state, uint16_t
 	(void)scan; (void)flags;
 	int group = GroupOf(hkl), code = CodeOf(vk);
 	if (group < 0 || !code || size < 1) return 0;
-	uint32_t c = Unicode(Sym(code, group, (state[0x10] & 0x80) ? 1 : 0));
+	KeySym sym = Sym(code, group, (state[0x10] & 0x80) ? 1 : 0);
+	uint32_t c = sym == XK_Return || sym == XK_KP_Enter ? '\r' : sym == XK_Tab ? '\t' : Unicode(sym);
 	if (!c || c > 0xFFFF) return 0;
 	text[0] = (uint16_t)c;
 	return 1;
@@ -323,8 +324,15 @@ unsigned SendInput(unsigned count, const unsigned char *inputs, int size)
 		uint16_t vk, scan; uint32_t flags;
 		memcpy(&vk, input + 8, 2); memcpy(&scan, input + 10, 2); memcpy(&flags, input + 12, 4);
 		if (*(const int32_t *)input != 1) continue;
+		int code = CodeOf(vk);
 		if (flags & 4) Type(scan, !(flags & 2));
-		else if (CodeOf(vk)) Key(CodeOf(vk), !(flags & 2));
+		else if (code) {
+			/* A key that is still held is let go first: X drops the press of a key that is down. */
+			char keys[32];
+			XQueryKeymap(display, keys);
+			if (!(flags & 2) && (keys[code / 8] & (1 << (code % 8)))) Key(code, 0);
+			Key(code, !(flags & 2));
+		}
 	}
 	XSync(display, False);
 	pthread_mutex_unlock(&lock);
