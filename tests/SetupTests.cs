@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -114,5 +115,15 @@ public class SetupTests
         Assert.Equal(2, code);
         Assert.Contains("Close the Ranger Converter windows", Assert.Single(Ui.Answer(() => code = Run(Path.Combine(Bin, "uninstall.exe"), "/wait", "soon"), DialogResult.OK)));
         Assert.Equal(2, code);
+
+        // A package command whose error report outgrows the pipe does not hold the removal.
+        string loud = Path.Combine(Path.GetTempPath(), "loud");
+        Directory.CreateDirectory(loud);
+        File.WriteAllText(Path.Combine(loud, "powershell.exe"), "#!/bin/sh\nhead -c 200000 /dev/zero >&2\nexit 1\n");
+        Process.Start("chmod", "+x " + Path.Combine(loud, "powershell.exe")).WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", loud + ":" + path);
+        try { Assert.True(Task.Run(() => Run(Path.Combine(Bin, "uninstall.exe"), "/silent")).Wait(20000)); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }

@@ -1,9 +1,9 @@
 /*
  * Shows frames handed over from a decoding thread through a locked copy buffer. Take copies a
  * frame in and invalidates, and OnPaint on the UI thread uploads it to an OpenGL texture only when
- * it is new, then draws it letterboxed. A Message, or having no buffer, makes it paint black with
- * centred text through GDI instead. Reset must come before frames of a new size, since frames of
- * any other length are ignored.
+ * it is new, then draws it letterboxed. A Message, or having no buffer or no frame since Reset,
+ * makes it paint black with centred text through GDI instead. Reset must come before frames of a
+ * new size, since frames of any other length are ignored.
  */
 using System;
 using System.Drawing;
@@ -39,6 +39,9 @@ internal sealed class VideoScreen : Control
     /// the texture.
     /// </summary>
     private bool fresh;
+    // True from Reset until the first frame of the new size is taken, so the texture, which still
+    // holds the previous file's frame or nothing, is not drawn meanwhile.
+    private bool empty;
 
     private IntPtr dc, context;
     private readonly object gate = new object();
@@ -73,7 +76,7 @@ internal sealed class VideoScreen : Control
             width = frameWidth; height = frameHeight;
             // A width of 0 leaves no buffer, so OnPaint falls back to black and the message.
             pixels = width > 0 ? new byte[width * height * 3] : null;
-            fresh = false;
+            fresh = false; empty = true;
         }
     }
 
@@ -87,7 +90,7 @@ internal sealed class VideoScreen : Control
             // for every frame.
             if (pixels == null || frame.Length != pixels.Length) return;
             Buffer.BlockCopy(frame, 0, pixels, 0, frame.Length);
-            fresh = true;
+            fresh = true; empty = false;
         }
         // Invalidate is called outside the lock and only queues a paint.
         Invalidate();
@@ -95,7 +98,7 @@ internal sealed class VideoScreen : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        if (Message != null || pixels == null)
+        if (Message != null || pixels == null || empty)
         {
             e.Graphics.Clear(Color.Black);
             if (Message != null) TextRenderer.DrawText(e.Graphics, Message, Font, ClientRectangle, Color.Gray,

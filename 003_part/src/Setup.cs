@@ -18,6 +18,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -279,9 +280,11 @@ internal static class Setup
         start.StandardErrorEncoding = Encoding.UTF8;
         using (Process process = Process.Start(start))
         {
-            // Standard output is read only to drain the pipe and is discarded.
-            process.StandardOutput.ReadToEnd();
+            // Standard output is read only to drain the pipe and is discarded; it is read alongside
+            // standard error, so a long error report cannot fill its pipe while output is awaited.
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
             string error = process.StandardError.ReadToEnd();
+            output.Wait();
             process.WaitForExit();
             // Example: exit code 1 with empty stderr returns "code 1"; exit code 0 returns null
             // whatever stderr holds.
