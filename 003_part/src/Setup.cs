@@ -108,8 +108,7 @@ internal static class Setup
     // The editor is the same file started with the parameter open.
     private const string EditorExe = "RangerConverter.exe";
     /// <summary>
-    /// Register and Unregister delete and write this same path, and RegisterEditor repeats it as a
-    /// literal for its subkeys.
+    /// RegisterEditor and UnregisterEditor delete and write this path and its subkeys.
     /// </summary>
     private const string EditorKey = @"Software\Classes\Applications\RangerConverter.exe";
 
@@ -385,7 +384,7 @@ internal static class Setup
         if (!File.Exists(exe)) return;
         // The Run value starts the capture program at each logon; it is written only when the
         // executable was unpacked.
-        SetKey(RunKey, new object[]{ "RangerCapture", "\"" + exe + "\"" });
+        SetKey(RunKey, "RangerCapture", "\"" + exe + "\"");
         try { Process.Start(new ProcessStartInfo(exe){ UseShellExecute = false, WorkingDirectory = Target }); }
         catch (Exception) {}
         string calc = Path.Combine(Target, "RangerCalc.exe");
@@ -448,9 +447,8 @@ internal static class Setup
         for (int i = 0; i < Items.Length; i++)
         {
             string mode = Items[i][0];
-            // The CLSID key is built from the same prefix as ClsidPrefix and the row's ID, and
-            // only deleted here.
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\{6B1E2A10-52C4-4F0B-9B7A-7E5C1D3A" + Items[i][2] + "}", false);
+            // The CLSID key is built from ClsidPrefix and the row's ID, and only deleted here.
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\" + ClsidPrefix + Items[i][2] + "}", false);
             // Example: index 0 "jpg" gives key "01jpg" and index 11 "about" gives "12about", so
             // names sort in the order of Items.
             string key = @"Software\Classes\" + MenuKey + @"\shell\" + (i + 1).ToString("00") + mode;
@@ -612,16 +610,16 @@ internal static class Setup
         // listed.
         Registry.CurrentUser.DeleteSubKeyTree(EditorKey, false);
         SetKey(EditorKey, "FriendlyAppName", Title);
-        SetKey(@"Software\Classes\Applications\RangerConverter.exe\DefaultIcon", "", icon);
+        SetKey(EditorKey + @"\DefaultIcon", "", icon);
         // The editor is the same executable started with "open" before the path, e.g.
         // RangerConverter.exe open "C:\clip.mp4".
-        SetKey(@"Software\Classes\Applications\RangerConverter.exe\shell\open\command", "", "\"" + Path.Combine(Target, EditorExe) + "\" open \"%1\"");
+        SetKey(EditorKey + @"\shell\open\command", "", "\"" + Path.Combine(Target, EditorExe) + "\" open \"%1\"");
         foreach (string extension in EditorExtensions())
         {
             // SupportedTypes limits where Windows offers the application, and the OpenWithList
             // subkey adds it to each extension's Open With list.
-            SetKey(@"Software\Classes\Applications\RangerConverter.exe\SupportedTypes", extension, "");
-            SetKey(@"Software\Classes\" + extension + @"\OpenWithList\RangerConverter.exe", "", "");
+            SetKey(EditorKey + @"\SupportedTypes", extension, "");
+            SetKey(@"Software\Classes\" + extension + @"\OpenWithList\" + EditorExe, "", "");
         }
     }
 
@@ -637,7 +635,7 @@ internal static class Setup
     private static void UnregisterEditor()
     {
         foreach (string extension in EditorExtensions())
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + extension + @"\OpenWithList\RangerConverter.exe", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + extension + @"\OpenWithList\" + EditorExe, false);
         Registry.CurrentUser.DeleteSubKeyTree(EditorKey, false);
     }
 
@@ -656,19 +654,13 @@ internal static class Setup
         // succeed.
         MoveLockedFilesAside();
         if (Directory.Exists(Target)) Directory.Delete(Target, true);
-        // Built the same way as EditorExtensions, from the resources embedded in the running
-        // remover.
-        List<string> extensions = Extensions("extensions.txt");
-        extensions.AddRange(Extensions("video-extensions.txt"));
-        extensions.AddRange(Extensions("audio-extensions.txt"));
-        // The media menu names are written as literals here; they match VideoMenuKey and
-        // AudioMenuKey.
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\RangerConverter.VideoMenu", false);
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\RangerConverter.AudioMenu", false);
-        foreach (string extension in extensions)
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + VideoMenuKey, false);
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + AudioMenuKey, false);
+        // The extensions come from the resources embedded in the running remover.
+        foreach (string extension in EditorExtensions())
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\SystemFileAssociations\" + extension + @"\shell\RangerConverter", false);
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + MenuKey, false);
-        foreach (string[] item in Items) Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\{6B1E2A10-52C4-4F0B-9B7A-7E5C1D3A" + item[2] + "}", false);
+        foreach (string[] item in Items) Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\" + ClsidPrefix + item[2] + "}", false);
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
         // Deletes the settings key last, including Language, Capabilities and any stored previous
         // associations.
