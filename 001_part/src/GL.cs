@@ -19,7 +19,7 @@ static class GL {
 	public const int COLOR_MATERIAL = 0x0B57;
 	public const int AMBIENT_AND_DIFFUSE = 0x1602;
 	public const int PROJECTION = 0x1701, MODELVIEW = 0x1700;
-	public const int VertexArray = 0x8074, NormalArray = 0x8075;
+	public const int VERTEX_ARRAY = 0x8074, NORMAL_ARRAY = 0x8075;
 	public const int COMPILE = 0x1300;
 	public const int PACK_ALIGNMENT = 0x0D05, BACK = 0x0405;
 	public const int LIGHT_MODEL_TWO_SIDE = 0x0B52, POSITION = 0x1203, DIFFUSE = 0x1201;

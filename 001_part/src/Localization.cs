@@ -2,8 +2,6 @@
  * Picks one of three given strings by a language code read once from the current user's registry
  * and then cached; a missing key, a non-string value or any other code gives English.
  */
-using System.Windows.Forms;
-
 // The three languages the app is shipped in, picked once from the registry.
 internal static class Localization
 {
@@ -16,7 +14,7 @@ internal static class Localization
             object lang;
             using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\RangerConverter"))
                 lang = key == null ? null : key.GetValue("Language");
-            language = lang as string == null ? "en" : (string)lang;
+            language = lang as string ?? "en";
         }
         if (language == "pt") return pt;
         if (language == "ru") return ru;

@@ -251,10 +251,10 @@ internal class Mesh {
       // Covers SCALAR and VEC2–VEC4; any other type string is read with four components.
       int width = s == "SCALAR" ? 1 : s == "VEC2" ? 2 : s == "VEC3" ? 3 : 4;
       double[] values = new double[count * width];
-      object index2;
+      object viewIndex;
       // Without a bufferView the accessor reads as all zeros.
-      if(!a.TryGetValue("bufferView", out index2)) return values;
-      Dictionary<string, object> v = (Dictionary<string, object>)views[Convert.ToInt32(index2)];
+      if(!a.TryGetValue("bufferView", out viewIndex)) return values;
+      Dictionary<string, object> v = (Dictionary<string, object>)views[Convert.ToInt32(viewIndex)];
       byte[] d = data[Convert.ToInt32(v["buffer"])];
       if(d == null) throw bad;
       // Bytes per component: 5126 and 5125 take 4, 5123 and 5122 take 2, anything else 1, matching
@@ -466,8 +466,7 @@ internal class Mesh {
     // n corners give n − 2 triangles: face 4, 5, 6, 7 yields (4,5,6) and (4,6,7); faces with fewer
     // than three corners add nothing.
     for(int i = 1; i + 1 < face.Count; i++) {
-      int[] faces = new[] { face[0], face[i], face[i + 1] };
-      foreach(int v in faces) {
+      foreach(int v in new[] { face[0], face[i], face[i + 1] }) {
         // Negative or out-of-range indices abort with a damaged-file error.
         if(v < 0 || v * 3 + 2 >= points.Count)
           throw new InvalidDataException(Localization.Localize("Damaged file.", "Arquivo danificado.", "Файл повреждён."));

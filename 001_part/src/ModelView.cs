@@ -104,8 +104,8 @@ class ModelView : View {
 		// freed after glEndList and the arrays are dropped at the end.
 		GCHandle v = GCHandle.Alloc(mesh.Vertices, GCHandleType.Pinned);
 		GCHandle n = GCHandle.Alloc(mesh.Normals, GCHandleType.Pinned);
-		GL.glEnableClientState(GL.VertexArray);
-		GL.glEnableClientState(GL.NormalArray);
+		GL.glEnableClientState(GL.VERTEX_ARRAY);
+		GL.glEnableClientState(GL.NORMAL_ARRAY);
 		GL.glVertexPointer(3, GL.FLOAT, 0, v.AddrOfPinnedObject());
 		GL.glNormalPointer(GL.FLOAT, 0, n.AddrOfPinnedObject());
 		list = GL.glGenLists(1);

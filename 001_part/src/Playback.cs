@@ -88,7 +88,7 @@ internal sealed class Playback : IDisposable
                 // Stereo 16-bit samples at 48000 Hz come to 192000 bytes a second, so the
                 // 9600-byte buffer in FeedSound carries 50 ms.
                 audio = Run("-v error -nostdin " + from + " -i \"" + path + "\"" +
-                    " -vn -sn -ac 2 -ar " + 48000 + " -f s16le -");
+                    " -vn -sn -ac 2 -ar " + AudioOut.Rate + " -f s16le -");
                 if (paused) sound.Pause(true);
                 Background(FeedSound);
             }
@@ -145,7 +145,7 @@ internal sealed class Playback : IDisposable
     // ready for, so feeding blocks and waits rather than overflowing.
     private void FeedSound()
     {
-        byte[] buffer = new byte[9600];
+        byte[] buffer = new byte[AudioOut.Chunk];
         // Dispose kills and disposes the process, which ends or breaks this stream; the two caught
         // exceptions just end the thread.
         try

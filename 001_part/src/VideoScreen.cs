@@ -20,8 +20,7 @@ internal sealed class VideoScreen : Control
     {
         public const int GlTexture2D = 0x0DE1, GlTextureMinFilter = 0x2801, GlTextureMagFilter = 0x2800,
             GlTextureWrapS = 0x2802, GlTextureWrapT = 0x2803, GlLinear = 0x2601, GlClampToEdge = 0x812F,
-            GlUnpackAlignment = 0x0CF5, GlRGB8 = 0x8051, GlBGR = 0x80E0, GlUnsignedByte = 0x1401,
-            GlColorBufferBit = 0x4000, GlQuads = 7;
+            GlUnpackAlignment = 0x0CF5, GlRGB8 = 0x8051, GlBGR = 0x80E0, GlQuads = 7;
     }
 
     /// <summary>
@@ -126,7 +125,7 @@ internal sealed class VideoScreen : Control
                 GL.glPixelStorei(Gl.GlUnpackAlignment, 1);
                 // Each new frame re-specifies the whole texture at the frame size, with BGR
                 // matching ffmpeg's bgr24 byte order.
-                GL.glTexImage2D(Gl.GlTexture2D, 0, Gl.GlRGB8, width, height, 0, Gl.GlBGR, Gl.GlUnsignedByte, pixels);
+                GL.glTexImage2D(Gl.GlTexture2D, 0, Gl.GlRGB8, width, height, 0, Gl.GlBGR, GL.UNSIGNED_BYTE, pixels);
                 fresh = false;
             }
         }
@@ -135,7 +134,7 @@ internal sealed class VideoScreen : Control
         // the same black as around an image too small to reach the edges.
         GL.glViewport(0, 0, Math.Max(1, Width), Math.Max(1, Height));
         GL.glClearColor(0, 0, 0, 1);
-        GL.glClear(Gl.GlColorBufferBit);
+        GL.glClear(GL.COLOR_BUFFER_BIT);
 
         // A window of 800×600 and a frame of 1280×720 give scale 0.625, so x = 1 and y = 0.75: the
         // picture takes the full width, with black bands above and below.

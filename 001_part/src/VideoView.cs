@@ -202,7 +202,7 @@ internal sealed class VideoView : View
     public VideoView()
     {
         // Pixel sizes below scale by this factor: at 144 DPI it is 1.5, so the bar is 72 px tall.
-        float dpi; using (Graphics g = CreateGraphics()) dpi = g.DpiX / 96f;
+        float scale; using (Graphics g = CreateGraphics()) scale = g.DpiX / 96f;
 
         screen.Dock = DockStyle.Fill;
         screen.MouseClick += (s, e) => { Focus(); if (e.Button == MouseButtons.Left) Toggle(); else if (e.Button == MouseButtons.Right && path != null) Host.Popup(screen, e.Location, IsSound
@@ -211,15 +211,15 @@ internal sealed class VideoView : View
 
         // Left to right: play, seek, time, loudness, mute.
         controls.Dock = DockStyle.Bottom;
-        controls.Height = (int)(48 * dpi);
+        controls.Height = (int)(48 * scale);
         controls.BackColor = Color.FromArgb(28, 28, 28);
-        controls.Padding = new Padding((int)(8 * dpi));
+        controls.Padding = new Padding((int)(8 * scale));
 
-        Setup(play, "▶", (int)(56 * dpi), Toggle); play.Dock = DockStyle.Left;
-        Setup(mute, "🔊", (int)(48 * dpi), ToggleMute); mute.Dock = DockStyle.Right;
+        Setup(play, "▶", (int)(56 * scale), Toggle); play.Dock = DockStyle.Left;
+        Setup(mute, "🔊", (int)(48 * scale), ToggleMute); mute.Dock = DockStyle.Right;
 
-        time.Dock = DockStyle.Right; time.Width = (int)(130 * dpi); time.TextAlign = ContentAlignment.MiddleCenter;
-        loud.Dock = DockStyle.Right; loud.Width = (int)(120 * dpi); loud.Value = 1;
+        time.Dock = DockStyle.Right; time.Width = (int)(130 * scale); time.TextAlign = ContentAlignment.MiddleCenter;
+        loud.Dock = DockStyle.Right; loud.Width = (int)(120 * scale); loud.Value = 1;
         // Moving the volume bar also unmutes.
         loud.Moved = v => { volume = (float)v; muted = false; ApplyVolume(); };
 

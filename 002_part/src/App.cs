@@ -184,10 +184,10 @@ internal class Tray : IDisposable {
 
 	// Starts the bundled app in the given mode.
 	private Process RunConverter(string mode) {
-		string d = AppDomain.CurrentDomain.BaseDirectory;
+		string folder = AppDomain.CurrentDomain.BaseDirectory;
 		// Starts runtime\pythonw.exe from the base folder. The script path is quoted so that a
 		// base folder with spaces stays one argument, and mode follows it.
-		return Open(new ProcessStartInfo(Path.Combine(d, @"runtime\pythonw.exe"), "-I -B \"" + Path.Combine(d, "app.pyw") + "\" " + mode) { UseShellExecute = false });
+		return Open(new ProcessStartInfo(Path.Combine(folder, @"runtime\pythonw.exe"), "-I -B \"" + Path.Combine(folder, "app.pyw") + "\" " + mode) { UseShellExecute = false });
 	}
 
 	private void CheckUpdates(string mode) {
@@ -224,7 +224,7 @@ internal class Tray : IDisposable {
 			// and 0x61..0x64 for numpad 1-4.
 			if (open != null && (key.vkCode == 27 || key.vkCode == 13
 				|| (key.vkCode >= '1' && key.vkCode <= '4') || (key.vkCode >= 0x61 && key.vkCode <= 0x64))) {
-				if (down) { Keys keys = (Keys)(int)key.vkCode; ui.BeginInvoke((Action)delegate { open.Command(keys); }); }
+				if (down) { Keys keys = (Keys)key.vkCode; ui.BeginInvoke((Action)delegate { open.Command(keys); }); }
 				// Both down and up are swallowed, so the application under the picker sees
 				// neither.
 				return (IntPtr)1;
