@@ -11,10 +11,10 @@ mcs -nologo -out:bin/runtime/pythonw.exe stubs/pythonw.cs
 cp bin/runtime/pythonw.exe 'bin/runtime\pythonw.exe'
 cp stubs/step.js bin/runtime/
 [ -d bin/runtime/node_modules/occt-import-js ] || npm install --prefix bin/runtime --no-save --no-package-lock occt-import-js@0.0.23 >/dev/null
-dotnet build -nologo -v q 001_part/RangerView.csproj
-dotnet build -nologo -v q 002_part/RangerCapture.csproj
-dotnet build -nologo -v q 003_part/Setup.csproj -p:Remover=true -p:BaseIntermediateOutputPath=obj/uninstall/
-dotnet build -nologo -v q 003_part/Setup.csproj
+dotnet build -nologo -v q RangerView/RangerView.csproj
+dotnet build -nologo -v q RangerCapture/RangerCapture.csproj
+dotnet build -nologo -v q Setup/Setup.csproj -p:Remover=true -p:BaseIntermediateOutputPath=obj/uninstall/
+dotnet build -nologo -v q Setup/Setup.csproj
 dotnet build -nologo -v q tests/Tests.csproj
 [ "$1" = notest ] && exit 0
 export PATH="$PWD/bin/path:$PATH"
